@@ -58,6 +58,7 @@ internal sealed class AppSettings
     public List<string> Disabled { get; set; } = new();
 
     /// <summary>The device token, protected for the current user.</summary>
+    [JsonIgnore]
     public string? Token
     {
         get

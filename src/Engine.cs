@@ -129,7 +129,7 @@ internal sealed class Engine : IDisposable
                     // gives 300.
                     return Math.Max(60, r.Int("next_in") ?? Settings.Interval);
 
-                case (int)System.Net.HttpStatusCode.TooManyRequests:   // the plan's update slot is not open yet
+                case 429:   // the plan's update slot is not open yet
                     SetStatus("Your plan's next update slot is not here yet.");
                     // next_in 5 gives 10, and no next_in gives 60.
                     return Math.Max(10, r.Int("next_in") ?? 60);
@@ -145,7 +145,7 @@ internal sealed class Engine : IDisposable
                     Post(() => Notice?.Invoke("This PC is no longer linked to your account."));
                     return 3600;
 
-                case (int)System.Net.HttpStatusCode.UnprocessableEntity:
+                case 422:
                     SetStatus("The website did not accept the values. An app update may be needed.");
                     return 900;
 

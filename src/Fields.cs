@@ -144,6 +144,6 @@ internal static partial class Fields
     /// Matches only drive_ plus one lowercase letter, so drive_c_size and drive_c_net add no fields
     /// of their own.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex("^drive_([a-z])$")]
-    private static partial System.Text.RegularExpressions.Regex DriveKey();
+    private static readonly System.Text.RegularExpressions.Regex DriveKeyRegex = new("^drive_([a-z])$");
+    private static System.Text.RegularExpressions.Regex DriveKey() => DriveKeyRegex;
 }
