@@ -67,15 +67,15 @@ internal sealed class SensorReader : IDisposable
         Wmi("Win32_BaseBoard", o => v["board_name"] = $"{o["Manufacturer"]} {o["Product"]}".Trim());
         v["cpu_threads"] = Environment.ProcessorCount;
 
+        var info = new ComputerInfo();
         Try(() =>
         {
-            var info = new ComputerInfo();
             double total = info.TotalPhysicalMemory, free = info.AvailablePhysicalMemory;
             v["ram_total"] = Math.Round(total / Mb);
             v["ram_used"] = Math.Round((total - free) / Mb);
             v["ram_load"] = Math.Round((total - free) / total * 100, 1);
         });
-        Try(() => v["os"] = new ComputerInfo().OSFullName);
+        Try(() => v["os"] = info.OSFullName);
 
         Try(() => ReadDrives(v));
 

@@ -12,9 +12,12 @@ namespace Windows.ApplicationModel
 
     internal sealed class StartupTask
     {
+        static readonly StartupTask Only = new();
+
         public StartupTaskState State { get; private set; }
 
-        public static Task<StartupTask> GetAsync(string taskId) => Task.FromResult(new StartupTask());
+        // The manifest here has one startup task, whatever the id.
+        public static Task<StartupTask> GetAsync(string taskId) => Task.FromResult(Only);
 
         public Task<StartupTaskState> RequestEnableAsync()
         {
