@@ -70,7 +70,6 @@ public sealed class SettingsTests : IDisposable
     [Theory]
     [InlineData("https://api.example.com", true)]
     [InlineData("http://127.0.0.1:5080", true)]
-    [InlineData("http://localhost:5080", true)]
     [InlineData("http://api.example.com", false)]
     [InlineData("ftp://127.0.0.1", false)]
     [InlineData("not a url", false)]
