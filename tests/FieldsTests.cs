@@ -11,8 +11,10 @@ public sealed class FieldsTests
     public FieldsTests() => CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 
     static string Show(string key, params (string Key, object Value)[] values)
-        => Fields.Format(Fields.For(values.ToDictionary(v => v.Key, v => v.Value)).First(f => f.Key == key),
-            values.ToDictionary(v => v.Key, v => v.Value));
+    {
+        var reading = values.ToDictionary(v => v.Key, v => v.Value);
+        return Fields.Format(Fields.For(reading).First(f => f.Key == key), reading);
+    }
 
     [Fact]
     public void Combined_fields_read_their_companion_values()
