@@ -17,8 +17,8 @@ internal sealed class Engine : IDisposable
     readonly System.Threading.CancellationTokenSource stop = new();
     /// <summary>
     /// Completing this ends the loop's current wait early. Continuations run asynchronously, so a
-    /// caller of SendNow never runs the next report inline. The loop swaps in a fresh source before
-    /// each wait.
+    /// caller of SendNow never runs the next report inline. The loop swaps in a fresh source after
+    /// each wait, so a SendNow during a round ends the wait after it.
     /// </summary>
     System.Threading.Tasks.TaskCompletionSource wake = new(
         System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
@@ -96,10 +96,11 @@ internal sealed class Engine : IDisposable
             // tick holds this round's source, so a SendNow during the wait ends it, while
             // Task.Delay ends it at the timeout. When ct is cancelled the delay ends and the while
             // check stops the loop.
-            var tick = wake = new System.Threading.Tasks.TaskCompletionSource(
-                System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
+            var tick = wake;
             try { await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(wait), ct), tick.Task); }
             catch (OperationCanceledException) { break; }
+            wake = new System.Threading.Tasks.TaskCompletionSource(
+                System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
         }
     }
 
@@ -245,6 +246,7 @@ internal sealed class Engine : IDisposable
                 ApiResult r;
                 try { r = await api.PollLinkAsync(poll, ct); }
                 catch (HttpRequestException) { continue; }   // a blip, try again next round
+                catch (TaskCanceledException) when (!ct.IsCancellationRequested) { continue; }   // a timeout, too
 
                 // Accepted means the code is not confirmed yet.
                 if (r.Status == System.Net.HttpStatusCode.Accepted) continue;
@@ -275,8 +277,9 @@ internal sealed class Engine : IDisposable
             SetStatus("The code ran out before it was confirmed. Click \"Link to my account\" to get a new one.");
             Raise();
         }
-        catch (OperationCanceledException) { }
-        catch (HttpRequestException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        // A timeout that nobody asked for ends linking like a network fault.
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             LinkUrl = LinkCode = null;
             SetStatus("Could not reach the website. Check your connection and try again.");

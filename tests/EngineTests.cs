@@ -88,17 +88,12 @@ public sealed class EngineTests : IDisposable
         }
     }
 
-    // Wakes the loop until the next report arrives: a SendNow made while a round runs is lost, and
-    // one made after the report arrived could wake the round after it.
+    // Wakes the loop and waits for the next report.
     async Task NextReport(Engine e)
     {
         var before = Count("/api/v1/report");
-        await Until(() =>
-        {
-            if (Count("/api/v1/report") > before) return true;
-            e.SendNow();
-            return false;
-        });
+        e.SendNow();
+        await Until(() => Count("/api/v1/report") > before);
     }
 
     object Device() => new { name = "Rig", account = "me@example.com", plan = "Pro", interval = 120, site = url + "/app" };
@@ -156,6 +151,26 @@ public sealed class EngineTests : IDisposable
         e.BeginLink();
         await Until(() => e.Status.StartsWith("The code ran out"));
         Assert.Null(e.LinkCode);
+    }
+
+    [Fact]
+    public async Task A_poll_that_times_out_is_tried_again()
+    {
+        // The first poll outlasts the client's 25 second timeout; the next one is confirmed.
+        var polls = 0;
+        answer = c => c.Path switch
+        {
+            "/api/link/start" => (200, new { code = "ABC123", poll_token = "poll-1", interval = 2 }),
+            "/api/link/poll" when ++polls == 1 => Slow(),
+            "/api/link/poll" => (200, new { token = "device-token" }),
+            _ => (404, null),
+        };
+        var e = Start();
+        e.BeginLink();
+
+        await Until(() => AppSettings.Load().IsLinked, 45);
+        Assert.Null(e.LinkCode);
+        static (int, object?) Slow() { Thread.Sleep(27000); return (202, null); }
     }
 
     [Fact]
@@ -221,8 +236,8 @@ public sealed class EngineTests : IDisposable
 
         e.Unlink();
         Assert.False(AppSettings.Load().IsLinked);
-        // The first round may still be running, and then Unlink's own wake-up is lost.
-        await Until(() => { e.SendNow(); return e.Status == "This PC is not linked to an account yet."; });
+        // The first round may still be running: Unlink's own wake-up then ends the wait after it.
+        await Until(() => e.Status == "This PC is not linked to an account yet.");
         var reports = Count("/api/v1/report");
         await Assert.ThrowsAsync<TimeoutException>(() => Until(() => { e.SendNow(); return Count("/api/v1/report") > reports; }, 3));
     }
