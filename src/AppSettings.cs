@@ -32,7 +32,7 @@ internal sealed class AppSettings
     /// <summary>Where settings live: %APPDATA%\RigCard.</summary>
     public static string Folder { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RigCard");
-    private static string FilePath => Path.Combine(Folder, "settings.json");
+    internal static string FilePath => Path.Combine(Folder, "settings.json");
 
     // Not a secret. Changing it logs everyone out.
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("RigCard device token v1");

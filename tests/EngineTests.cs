@@ -35,7 +35,7 @@ public sealed class EngineTests : IDisposable
         _ = Task.Run(Serve);
 
         Environment.SetEnvironmentVariable("RIGCARD_NO_BROWSER", "1");
-        File.Delete(Path.Combine(AppSettings.Folder, "settings.json"));
+        File.Delete(AppSettings.FilePath);
         // As Main does: the target server is set before the settings are made.
         AppSettings.TestServer = url;
     }
@@ -96,6 +96,9 @@ public sealed class EngineTests : IDisposable
         await Until(() => Count("/api/v1/report") > before);
     }
 
+    /// <summary>A link start answer with no code page.</summary>
+    static object Code() => new { code = "ABC123", poll_token = "poll-1", interval = 2 };
+
     object Device() => new { name = "Rig", account = "me@example.com", plan = "Pro", interval = 120, site = url + "/app" };
 
     [Fact]
@@ -147,7 +150,7 @@ public sealed class EngineTests : IDisposable
         e.BeginLink();
         await Until(() => e.Status.StartsWith("The website could not start linking (error 500)"));
 
-        answer = c => c.Path == "/api/link/start" ? (200, new { code = "ABC123", poll_token = "poll-1", interval = 2 }) : (410, null);
+        answer = c => c.Path == "/api/link/start" ? (200, Code()) : (410, null);
         e.BeginLink();
         await Until(() => e.Status.StartsWith("The code ran out"));
         Assert.Null(e.LinkCode);
@@ -160,7 +163,7 @@ public sealed class EngineTests : IDisposable
         var polls = 0;
         answer = c => c.Path switch
         {
-            "/api/link/start" => (200, new { code = "ABC123", poll_token = "poll-1", interval = 2 }),
+            "/api/link/start" => (200, Code()),
             "/api/link/poll" when ++polls == 1 => Slow(),
             "/api/link/poll" => (200, new { token = "device-token" }),
             _ => (404, null),
@@ -176,7 +179,7 @@ public sealed class EngineTests : IDisposable
     [Fact]
     public async Task CancelLink_stops_the_polling_and_clears_the_code()
     {
-        answer = c => c.Path == "/api/link/start" ? (200, new { code = "ABC123", poll_token = "poll-1", interval = 2 }) : (202, null);
+        answer = c => c.Path == "/api/link/start" ? (200, Code()) : (202, null);
         var e = Start();
         e.BeginLink();
         await Until(() => Count("/api/link/poll") > 0);

@@ -64,7 +64,7 @@ public sealed class FieldsTests
     [Fact]
     public void Pick_drops_a_disabled_field_with_its_companions_and_values_of_no_field()
     {
-        File.Delete(Path.Combine(AppSettings.Folder, "settings.json"));
+        File.Delete(AppSettings.FilePath);
         using var engine = new Engine(new SynchronizationContext());
         engine.Settings.Disabled.Add("cpu_cores");
         var all = new Dictionary<string, object>

@@ -10,11 +10,9 @@ namespace RigCard;
 
 public sealed class SettingsTests : IDisposable
 {
-    static string FilePath => Path.Combine(AppSettings.Folder, "settings.json");
-
     public SettingsTests()
     {
-        File.Delete(FilePath);
+        File.Delete(AppSettings.FilePath);
         AppSettings.TestServer = "http://127.0.0.1:9";
     }
 
@@ -25,7 +23,7 @@ public sealed class SettingsTests : IDisposable
     {
         new AppSettings { Token = "device-secret", DeviceName = "Rig", Interval = 120 }.Save();
 
-        Assert.DoesNotContain("device-secret", File.ReadAllText(FilePath));
+        Assert.DoesNotContain("device-secret", File.ReadAllText(AppSettings.FilePath));
         var loaded = AppSettings.Load();
         Assert.Equal("device-secret", loaded.Token);
         Assert.Equal("Rig", loaded.DeviceName);
@@ -60,7 +58,7 @@ public sealed class SettingsTests : IDisposable
     public void A_damaged_file_gives_defaults()
     {
         Directory.CreateDirectory(AppSettings.Folder);
-        File.WriteAllText(FilePath, "{ \"Server\": ");
+        File.WriteAllText(AppSettings.FilePath, "{ \"Server\": ");
 
         var loaded = AppSettings.Load();
         Assert.False(loaded.IsLinked);
