@@ -107,14 +107,14 @@ internal sealed class Engine : IDisposable
     // Sends the values once. Returns the number of seconds to wait before the next send.
     async Task<int> ReportOnceAsync(System.Threading.CancellationToken ct)
     {
-        var plan = Settings.Token;
-        if (plan is null) return 60;              // linked, but the token has gone
+        var token = Settings.Token;
+        if (token is null) return 60;             // linked, but the token has gone
 
         try
         {
             var values = Pick(await Reader.ReadAsync(true));
             using var api = new ApiClient(Settings.Server);
-            var r = await api.ReportAsync(plan, values, ct);
+            var r = await api.ReportAsync(token, values, ct);
 
             // Each status range maps to its own delay, so a failing site is retried slower than a
             // busy one.
@@ -125,7 +125,7 @@ internal sealed class Engine : IDisposable
                     SetStatus($"Sent {values.Count} values at {LastSent:HH:mm}.");
                     // Pick up a new name or plan from the site, but not every minute.
                     if (DateTime.Now - lastInfoAt > TimeSpan.FromHours(1) || Settings.Interval == 0)
-                        await RefreshInfoAsync(api, plan, ct);
+                        await RefreshInfoAsync(api, token, ct);
                     // next_in 30 gives 60 because of the floor. No next_in and an Interval of 300
                     // gives 300.
                     return Math.Max(60, r.Int("next_in") ?? Settings.Interval);
@@ -167,11 +167,11 @@ internal sealed class Engine : IDisposable
         }
     }
 
-    async Task RefreshInfoAsync(ApiClient api, string plan, System.Threading.CancellationToken ct)
+    async Task RefreshInfoAsync(ApiClient api, string token, System.Threading.CancellationToken ct)
     {
         // On a failed reply nothing is saved and lastInfoAt stays old, so the next success tries
         // again.
-        var r = await api.DeviceAsync(plan, ct);
+        var r = await api.DeviceAsync(token, ct);
         if (!r.Ok) return;
         Apply(r);
         Settings.Save();
