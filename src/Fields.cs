@@ -9,7 +9,7 @@ namespace RigCard;
 // What the program can report, in words people understand.
 internal sealed record Field(string Key, string Label, string Group, string[] Keys);
 
-internal static partial class Fields
+internal static class Fields
 {
     /// <summary>
     /// Format recognises drive fields by this group, because their keys vary.
@@ -57,7 +57,7 @@ internal static partial class Fields
 
     // All fields, plus one for each drive found in the values.
     public static IEnumerable<Field> For(IReadOnlyDictionary<string, object> values)
-        => All.Concat(values.Keys.Select(k => DriveKey().Match(k))
+        => All.Concat(values.Keys.Select(k => DriveKey.Match(k))
             .Where(m => m.Success)
             .OrderBy(m => m.Value)
             .Select(m => Drive(m.Groups[1].Value[0], values.ContainsKey(m.Value + "_net"))));
@@ -144,6 +144,5 @@ internal static partial class Fields
     /// Matches only drive_ plus one lowercase letter, so drive_c_size and drive_c_net add no fields
     /// of their own.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex DriveKeyRegex = new("^drive_([a-z])$");
-    private static System.Text.RegularExpressions.Regex DriveKey() => DriveKeyRegex;
+    private static readonly System.Text.RegularExpressions.Regex DriveKey = new("^drive_([a-z])$");
 }
